@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Runtime.Loader;
-using System.Text.RegularExpressions;
 using CoreJ2K;
 using Xunit;
 
@@ -14,19 +13,22 @@ namespace J2k.Tests
     /// </summary>
     public class EncodeTimingTests : IDisposable
     {
+        private readonly string originalTmpDir = Environment.GetEnvironmentVariable("TMPDIR");
         private readonly string folder = Path.Combine(Path.GetTempPath(), "j2k-tests-" + Guid.NewGuid());
+        private readonly string logPath;
 
         public EncodeTimingTests()
         {
+            logPath = Path.Combine(folder, "new", "timing.log");
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("TMPDIR", folder);
             Environment.SetEnvironmentVariable("COREJ2K_TIMING", "1");
-            Environment.SetEnvironmentVariable("COREJ2K_TIMING_LOG", Path.Combine(folder, "new", "timing.log"));
+            Environment.SetEnvironmentVariable("COREJ2K_TIMING_LOG", logPath);
         }
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("TMPDIR", null);
+            Environment.SetEnvironmentVariable("TMPDIR", originalTmpDir);
             Directory.Delete(folder, true);
         }
 
@@ -45,7 +47,7 @@ namespace J2k.Tests
                 CultureInfo.CurrentCulture = culture;
             }
 
-            string[] lines = File.ReadAllLines(Path.Combine(folder, "new", "timing.log"));
+            string[] lines = File.ReadAllLines(logPath);
             string pid = " pid=" + Environment.ProcessId;
             Assert.Equal(2, lines.Length);
             Assert.Matches(pid + @" phase=tier1 elapsedMs=\d+\.\d{3} rate=1$", lines[0]);
